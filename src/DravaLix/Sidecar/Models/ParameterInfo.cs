@@ -1,0 +1,3 @@
+namespace DravaLix.Sidecar.Models;
+
+public record ParameterInfo(string Name, string Type);

@@ -1,0 +1,3 @@
+namespace DravaLix.Sidecar.Models;
+
+public record PropertyInfo(string Name, string Type, bool HasGetter, bool HasSetter);
