@@ -133,6 +133,14 @@ public class CommandLoopTests
     }
 
     [Fact]
+    public void TraceMethodTracesAnExpressionBody()
+    {
+        var trace = Data("trace_method", """{"class":"MagicStone","method":"Quick"}""");
+
+        Assert.Equal("WelcomeGump", (string)Find(trace, "gump_send")["gump_class"]!);
+    }
+
+    [Fact]
     public void ErrorsAnswerOkFalseAndTheLoopGoesOn()
     {
         var replies = Run(

@@ -55,8 +55,9 @@ public class CallChainTracer
         if (method.Body is null && method.ExpressionBody is null)
             return []; // abstract or interface member
 
-        var body = method.Body ?? (SyntaxNode)method.ExpressionBody!;
-        return TraceStatements(body.ChildNodes(), model, depth);
+        if (method.Body is null)
+            return TraceExpression(method.ExpressionBody!.Expression, model, depth);
+        return TraceStatements(method.Body.ChildNodes(), model, depth);
     }
 
     /// <summary>
