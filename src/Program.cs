@@ -129,7 +129,14 @@ static System.Text.Json.Nodes.JsonNode HandleExtractGump(
 {
     EnsureIndexed(indexer);
 
-    throw new NotImplementedException("extract_gump not yet implemented (Phase 4)");
+    var className = args["class"]?.GetValue<string>()
+        ?? throw new ArgumentException("Missing 'class' argument");
+
+    var cls = indexer.GetClass(className)
+        ?? throw new System.Collections.Generic.KeyNotFoundException($"Class '{className}' not found in index");
+
+    var result = GumpExtractor.Extract(cls, indexer.Compilation);
+    return System.Text.Json.JsonSerializer.SerializeToNode(result, options)!;
 }
 
 static System.Text.Json.Nodes.JsonNode HandleSearch(

@@ -141,6 +141,19 @@ public class CommandLoopTests
     }
 
     [Fact]
+    public void ExtractGumpListsTheAddCallsOfTheFirstConstructor()
+    {
+        var layout = Data("extract_gump", """{"class":"welcomegump"}""");
+
+        Assert.Equal("WelcomeGump", (string)layout["class_name"]!);
+        var elements = layout["elements"]!.AsArray();
+        Assert.Equal(["AddPage", "AddBackground", "AddLabel", "AddButton", "AddHtml"],
+            elements.Select(e => (string)e!["type"]!));
+        Assert.Equal(["0", "0", "300", "200", "9270"], elements[1]!["args"]!.AsArray().Select(a => (string)a!));
+        Assert.Empty(Data("extract_gump", """{"class":"MagicStone"}""")["elements"]!.AsArray());
+    }
+
+    [Fact]
     public void ErrorsAnswerOkFalseAndTheLoopGoesOn()
     {
         var replies = Run(
