@@ -37,9 +37,9 @@ while (true)
     if (request is null) continue;
 
     // A missing id becomes an empty string, so the reply still carries an id field, just an
-    // unmatched one.
-    var id = request["id"]?.GetValue<string>() ?? "";
-    var command = request["command"]?.GetValue<string>() ?? "";
+    // unmatched one. A non-string id or command is read as its text, so it cannot throw here.
+    var id = request["id"]?.ToString() ?? "";
+    var command = request["command"]?.ToString() ?? "";
     var commandArgs = request["args"] as System.Text.Json.Nodes.JsonObject ?? new System.Text.Json.Nodes.JsonObject();
 
     try

@@ -163,9 +163,10 @@ public class CommandLoopTests
             Request("3", "no_such_command", "{}"),
             Request("4", "trace_method", """{"class":"MagicStone"}"""),
             "this is not json",
-            Request("5", "get_class", """{"class":"Nobody"}"""));
+            Request("5", "get_class", """{"class":"Nobody"}"""),
+            """{"id":6,"command":"no_such_command"}""");
 
-        Assert.Equal(["1", "2", "0", "3", "4", "5"], replies.Select(r => (string)r["id"]!));
+        Assert.Equal(["1", "2", "0", "3", "4", "5", "6"], replies.Select(r => (string)r["id"]!));
         Assert.Equal(["0"], replies.Where(r => (bool)r["ok"]!).Select(r => (string)r["id"]!));
         Assert.Contains("send index_scripts first", (string)replies[0]["error"]!);
         Assert.Contains("/no/such/folder", (string)replies[1]["error"]!);
