@@ -75,13 +75,14 @@ static System.Text.Json.Nodes.JsonNode HandleIndexScripts(
     var path = args["path"]?.GetValue<string>()
         ?? throw new ArgumentException("Missing 'path' argument");
 
-    // Each index_scripts call replaces both the indexer and the tracer, so a later command sees
-    // only the most recent directory. If IndexDirectory throws, the new indexer is already
-    // assigned but the tracer from the previous run is left in place.
-    indexer = new ScriptIndexer();
-    var result = indexer.IndexDirectory(path);
-    tracer = new CallChainTracer(indexer.Compilation
+    // Each successful index_scripts call replaces both the indexer and the tracer, so a later
+    // command sees only the most recent directory. If IndexDirectory throws, both are left as
+    // they were.
+    var newIndexer = new ScriptIndexer();
+    var result = newIndexer.IndexDirectory(path);
+    tracer = new CallChainTracer(newIndexer.Compilation
         ?? throw new InvalidOperationException("Compilation not available after indexing"));
+    indexer = newIndexer;
 
     return System.Text.Json.JsonSerializer.SerializeToNode(result, options)!;
 }
