@@ -14,7 +14,7 @@ var options = new System.Text.Json.JsonSerializerOptions
 ScriptIndexer? indexer = null;
 CallChainTracer? tracer = null;
 
-// JSON command loop — reade commands from stdin, write responses to stdout
+// JSON command loop — read commands from stdin, write responses to stdout
 while (true)
 {
     // ReadLine returns null at end of input, which is the only way this loop ends.
