@@ -2,7 +2,6 @@ using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using DravaLix.Sidecar.Models;
-using System.Collections.Immutable;
 
 namespace DravaLix.Sidecar.Parsing;
 
@@ -68,8 +67,7 @@ public class CallChainTracer
         var result = new List<FlowNode>();
         foreach (var node in nodes)
         {
-            var traced = TraceNode(node, model, depth);
-            result.AddRange(traced);
+            result.AddRange(TraceNode(node, model, depth));
         }
         return result;
     }
